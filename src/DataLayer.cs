@@ -557,7 +557,7 @@ namespace DataLayer
                 Directory.CreateDirectory(picturesLocation);
             }
 
-            string strPath = picturesLocation + @"\" + strFileName;
+            string strPath = Path.Combine(picturesLocation, strFileName);
 
             string baseFullPath = Path.GetFullPath(picturesLocation).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) + Path.DirectorySeparatorChar;
             string targetFullPath = Path.GetFullPath(strPath);
@@ -732,7 +732,7 @@ namespace DataLayer
                 {
                     lRes= SqlHelper.ExecuteNonQuery(lConn, CommandType.Text, query);
 
-                    return pkResult;
+                    return lRes >= 0 ? primaryKey : pkResult;
                 }
 
 

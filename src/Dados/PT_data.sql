@@ -1,0 +1,1 @@
+USE DB_NAME;

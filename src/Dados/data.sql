@@ -1,0 +1,2 @@
+USE DB_NAME;
+INSERT INTO DBVersion (version) VALUES ('VERSION_NUMBER');

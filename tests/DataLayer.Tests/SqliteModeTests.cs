@@ -1,0 +1,30 @@
+using System.Data;
+using System.IO;
+using Xunit;
+
+namespace DataLayer.Tests
+{
+    public class SqliteModeTests
+    {
+        [Fact]
+        public void RunsSqlOnASqliteFile()
+        {
+            string file = Path.GetTempFileName();
+            DataLayer dataLayer = new DataLayer("Data Source=" + file, false, null, true, true);
+            Assert.True(dataLayer.SQLite);
+
+            Assert.Equal(0, dataLayer.InsertQuery("CREATE TABLE Visitors (idVisitors nvarchar(36), name nvarchar(50))"));
+            Assert.Equal(0, dataLayer.InsertQuery("INSERT INTO Visitors VALUES ('1', 'Ana')"));
+            Assert.Equal("0", dataLayer.InsertQuery("INSERT INTO Visitors VALUES ('2', 'Rui')", "2"));
+            Assert.Equal(0, dataLayer.UpateQuery("UPDATE Visitors SET name = 'Ana Sofia' WHERE idVisitors = '1'"));
+            Assert.Equal(0, dataLayer.DeleteQuery("DELETE FROM Visitors WHERE idVisitors = '2'"));
+            DataTable table = dataLayer.SelectQuery("SELECT name FROM Visitors");
+            Assert.Single(table.Rows);
+            Assert.Equal("Ana Sofia", table.Rows[0][0]);
+
+            Assert.Equal((int)DataLayer.QueryResult.ERROR, dataLayer.InsertQuery("INSERT INTO Nowhere VALUES (1)"));
+            Assert.Null(dataLayer.SelectQuery("SELECT * FROM Nowhere"));
+            File.Delete(file);
+        }
+    }
+}
