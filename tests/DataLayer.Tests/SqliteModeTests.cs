@@ -1,4 +1,6 @@
+using System;
 using System.Data;
+using System.Drawing;
 using System.IO;
 using Xunit;
 
@@ -25,6 +27,22 @@ namespace DataLayer.Tests
             Assert.Equal((int)DataLayer.QueryResult.ERROR, dataLayer.InsertQuery("INSERT INTO Nowhere VALUES (1)"));
             Assert.Null(dataLayer.SelectQuery("SELECT * FROM Nowhere"));
             File.Delete(file);
+        }
+
+        [Fact]
+        public void SavesAnEmployeePictureLocallyInsideThePicturesFolderOnly()
+        {
+            DataLayer local = new DataLayer("Data Source=" + Path.GetTempFileName(), false, null, true, true);
+            string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+
+            Assert.Equal(0, local.SaveEmployeePicture(WebServiceTests.Picture(), "12.png", folder));
+            using (Bitmap saved = new Bitmap(Path.Combine(folder, "12.png")))
+            {
+                Assert.Equal(2, saved.Height);
+            }
+
+            Assert.Equal((int)DataLayer.QueryResult.ERROR, local.SaveEmployeePicture(WebServiceTests.Picture(), "../13.png", folder));
+            Assert.False(File.Exists(Path.Combine(folder, "../13.png")));
         }
     }
 }

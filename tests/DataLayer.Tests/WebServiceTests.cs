@@ -25,16 +25,40 @@ namespace DataLayer.Tests
         }
     }
 
+    /// <summary>
+    /// Mono's web-service client swaps the process's app config for the web one, and the SQL Server tests need
+    /// pathToExe from the app config: so the service's client runs in a domain of its own.
+    /// </summary>
     public class WebServiceTests : IClassFixture<AccessDataServiceFixture>
     {
-        private readonly DataLayer dataLayer;
+        private readonly string url;
 
         public WebServiceTests(AccessDataServiceFixture service)
         {
-            dataLayer = new DataLayer(null, true, service.Url, false, true);
+            url = service.Url;
         }
 
-        private static byte[] Picture()
+        private void InOwnDomain(string picturesLocation, CrossAppDomainDelegate test)
+        {
+            AppDomain domain = AppDomain.CreateDomain("webService", null, AppDomain.CurrentDomain.SetupInformation);
+            domain.SetData("url", url);
+            domain.SetData("picturesLocation", picturesLocation);
+            try
+            {
+                domain.DoCallBack(test);
+            }
+            finally
+            {
+                AppDomain.Unload(domain);
+            }
+        }
+
+        private static DataLayer ServiceDataLayer()
+        {
+            return new DataLayer(null, true, (string)AppDomain.CurrentDomain.GetData("url"), false, true);
+        }
+
+        public static byte[] Picture()
         {
             using (Bitmap bitmap = new Bitmap(3, 2))
             using (MemoryStream stream = new MemoryStream())
@@ -47,47 +71,35 @@ namespace DataLayer.Tests
         [Fact]
         public void RunsSqlThroughTheService()
         {
-            Assert.Equal(0, dataLayer.InsertQuery("CREATE TABLE Visitors (idVisitors nvarchar(36), name nvarchar(50))"));
-            Assert.Equal(0, dataLayer.InsertQuery("INSERT INTO Visitors VALUES ('1', 'Ana')"));
-            Assert.Equal("0", dataLayer.InsertQuery("INSERT INTO Visitors VALUES ('2', 'Rui')", "2"));
-            Assert.Equal(0, dataLayer.UpateQuery("UPDATE Visitors SET name = 'Ana Sofia' WHERE idVisitors = '1'"));
-            Assert.Equal(0, dataLayer.DeleteQuery("DELETE FROM Visitors WHERE idVisitors = '2'"));
+            InOwnDomain(null, () =>
+            {
+                DataLayer dataLayer = ServiceDataLayer();
+                Assert.Equal(0, dataLayer.InsertQuery("CREATE TABLE Visitors (idVisitors nvarchar(36), name nvarchar(50))"));
+                Assert.Equal(0, dataLayer.InsertQuery("INSERT INTO Visitors VALUES ('1', 'Ana')"));
+                Assert.Equal("0", dataLayer.InsertQuery("INSERT INTO Visitors VALUES ('2', 'Rui')", "2"));
+                Assert.Equal(0, dataLayer.UpateQuery("UPDATE Visitors SET name = 'Ana Sofia' WHERE idVisitors = '1'"));
+                Assert.Equal(0, dataLayer.DeleteQuery("DELETE FROM Visitors WHERE idVisitors = '2'"));
 
-            DataTable table = dataLayer.SelectQuery("SELECT idVisitors, name FROM Visitors");
-            Assert.Single(table.Rows);
-            Assert.Equal("Ana Sofia", table.Rows[0]["name"]);
+                DataTable table = dataLayer.SelectQuery("SELECT idVisitors, name FROM Visitors");
+                Assert.Single(table.Rows);
+                Assert.Equal("Ana Sofia", table.Rows[0]["name"]);
 
-            Assert.Equal((int)DataLayer.QueryResult.ERROR, dataLayer.InsertQuery("INSERT INTO Nowhere VALUES (1)"));
-            Assert.Null(dataLayer.SelectQuery("SELECT * FROM Nowhere"));
+                Assert.Equal((int)DataLayer.QueryResult.ERROR, dataLayer.InsertQuery("INSERT INTO Nowhere VALUES (1)"));
+                Assert.Null(dataLayer.SelectQuery("SELECT * FROM Nowhere"));
+            });
         }
 
         [Fact]
         public void SavesAnEmployeePictureThroughTheService()
         {
             string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
-
-            Assert.Equal(0, dataLayer.SaveEmployeePicture(Picture(), "12.png", folder));
+            InOwnDomain(folder, () =>
+                Assert.Equal(0, ServiceDataLayer().SaveEmployeePicture(Picture(), "12.png", (string)AppDomain.CurrentDomain.GetData("picturesLocation"))));
 
             using (Bitmap saved = new Bitmap(Path.Combine(folder, "12.png")))
             {
                 Assert.Equal(3, saved.Width);
             }
-        }
-
-        [Fact]
-        public void SavesAnEmployeePictureLocallyInsideThePicturesFolderOnly()
-        {
-            DataLayer local = new DataLayer("Data Source=" + Path.GetTempFileName(), false, null, true, true);
-            string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
-
-            Assert.Equal(0, local.SaveEmployeePicture(Picture(), "12.png", folder));
-            using (Bitmap saved = new Bitmap(Path.Combine(folder, "12.png")))
-            {
-                Assert.Equal(2, saved.Height);
-            }
-
-            Assert.Equal((int)DataLayer.QueryResult.ERROR, local.SaveEmployeePicture(Picture(), "../13.png", folder));
-            Assert.False(File.Exists(Path.Combine(folder, "../13.png")));
         }
     }
 }
