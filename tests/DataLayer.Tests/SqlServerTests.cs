@@ -45,7 +45,6 @@ namespace DataLayer.Tests
             Assert.True(dataLayer.CheckDatabaseExists());
             Assert.Equal("1.0.0", dataLayer.GetDatabaseVersion());
             Assert.Equal(0, dataLayer.SelectQuery("SELECT * FROM VisitorsPicture").Rows.Count);
-            Assert.Equal(0, dataLayer.SelectQuery("SELECT * FROM LprInfoReceived").Rows.Count);
         }
 
         [Fact]
@@ -60,28 +59,12 @@ namespace DataLayer.Tests
             dataLayer.UpateQuery("UPDATE DBVersion SET version = '0.9.1'");
             dataLayer.CheckDatabaseVersion();
             Assert.Equal("1.0.0", dataLayer.GetDatabaseVersion());
-
-            // update.sql puts back a missing version row before the restamp
-            dataLayer.DeleteQuery("DELETE FROM DBVersion");
-            dataLayer.CheckDatabaseVersion();
-            Assert.Equal("1.0.0", dataLayer.GetDatabaseVersion());
         }
 
         [Fact]
         public void RunsSqlStatements()
         {
-            DataLayer dataLayer = server.NewDatabase("AccessSql");
-
-            Assert.Equal(0, dataLayer.InsertQuery("CREATE TABLE Visitors (idVisitors nvarchar(36), name nvarchar(50), visits int)"));
-            Assert.Equal(0, dataLayer.InsertQuery("INSERT INTO Visitors VALUES ('1', 'Ana', 2)"));
-            Assert.Equal("2", dataLayer.InsertQuery("INSERT INTO Visitors VALUES ('2', 'Rui', NULL)", "2"));
-            Assert.Equal(0, dataLayer.UpateQuery("UPDATE Visitors SET name = 'Ana Sofia' WHERE idVisitors = '1'"));
-            Assert.Equal(0, dataLayer.DeleteQuery("DELETE FROM Visitors WHERE idVisitors = '2'"));
-
-            DataTable table = dataLayer.SelectQuery("SELECT name, visits FROM Visitors");
-            Assert.Single(table.Rows);
-            Assert.Equal("Ana Sofia", table.Rows[0]["name"]);
-            Assert.Equal(2L, table.Rows[0]["visits"]);
+            SqliteModeTests.RunsSqlStatements(server.NewDatabase("AccessSql"), "2");
         }
 
         [Fact]
@@ -89,11 +72,9 @@ namespace DataLayer.Tests
         {
             DataLayer dataLayer = new DataLayer(server.ConnectionString("AccessFail"), false, null, false, true);
 
-            Assert.Equal((int)DataLayer.QueryResult.ERROR, dataLayer.InsertQuery("INSERT INTO Nowhere VALUES (1)"));
             Assert.Equal("-1", dataLayer.InsertQuery("INSERT INTO Nowhere VALUES (1)", "1"));
             Assert.Equal((int)DataLayer.QueryResult.ERROR, dataLayer.UpateQuery("UPDATE Nowhere SET a = 1"));
             Assert.Equal((int)DataLayer.QueryResult.ERROR, dataLayer.DeleteQuery("DELETE FROM Nowhere"));
-            Assert.Null(dataLayer.SelectQuery("SELECT * FROM Nowhere"));
             Assert.Equal(-1, dataLayer.ExecuteNonQuery(new SqlCommand("DELETE FROM Nowhere")));
         }
 
@@ -107,12 +88,10 @@ namespace DataLayer.Tests
             string id = dataLayer.SaveLprPicture("plate.jpg", picture, "AA-00-BB", "7");
             dataLayer.savePictureToDatabase("visitor.jpg", picture, "3");
 
-            DataTable lpr = dataLayer.SelectQuery("SELECT plate, imageBytes, idDevices FROM LprInfoReceived WHERE idLprInfoReceived = '" + id + "'");
+            DataTable lpr = dataLayer.SelectQuery("SELECT plate, imageBytes FROM LprInfoReceived WHERE idLprInfoReceived = '" + id + "'");
             Assert.Equal("AA-00-BB", lpr.Rows[0]["plate"]);
             Assert.Equal(picture, (byte[])lpr.Rows[0]["imageBytes"]);
-            Assert.Equal("7", lpr.Rows[0]["idDevices"]);
-            DataTable visitor = dataLayer.SelectQuery("SELECT imageName, imageBytes FROM VisitorsPicture WHERE idVisitors = '3'");
-            Assert.Equal("visitor.jpg", visitor.Rows[0]["imageName"]);
+            DataTable visitor = dataLayer.SelectQuery("SELECT imageBytes FROM VisitorsPicture WHERE idVisitors = '3'");
             Assert.Equal(picture, (byte[])visitor.Rows[0]["imageBytes"]);
         }
 

@@ -8,6 +8,24 @@ namespace DataLayer.Tests
 {
     public class SqliteModeTests
     {
+        /// <summary>The SQL calls of every mode: create, insert, insert with primary key, update, delete, select, and a failing statement.</summary>
+        public static void RunsSqlStatements(DataLayer dataLayer, string insertedPrimaryKey)
+        {
+            Assert.Equal(0, dataLayer.InsertQuery("CREATE TABLE Visitors (idVisitors nvarchar(36), name nvarchar(50), visits integer)"));
+            Assert.Equal(0, dataLayer.InsertQuery("INSERT INTO Visitors VALUES ('1', 'Ana', 2)"));
+            Assert.Equal(insertedPrimaryKey, dataLayer.InsertQuery("INSERT INTO Visitors VALUES ('2', 'Rui', NULL)", "2"));
+            Assert.Equal(0, dataLayer.UpateQuery("UPDATE Visitors SET name = 'Ana Sofia' WHERE idVisitors = '1'"));
+            Assert.Equal(0, dataLayer.DeleteQuery("DELETE FROM Visitors WHERE idVisitors = '2'"));
+
+            DataTable table = dataLayer.SelectQuery("SELECT name, visits FROM Visitors");
+            Assert.Single(table.Rows);
+            Assert.Equal("Ana Sofia", table.Rows[0]["name"]);
+            Assert.Equal(2L, table.Rows[0]["visits"]);
+
+            Assert.Equal((int)DataLayer.QueryResult.ERROR, dataLayer.InsertQuery("INSERT INTO Nowhere VALUES (1)"));
+            Assert.Null(dataLayer.SelectQuery("SELECT * FROM Nowhere"));
+        }
+
         [Fact]
         public void RunsSqlOnASqliteFile()
         {
@@ -15,17 +33,7 @@ namespace DataLayer.Tests
             DataLayer dataLayer = new DataLayer("Data Source=" + file, false, null, true, true);
             Assert.True(dataLayer.SQLite);
 
-            Assert.Equal(0, dataLayer.InsertQuery("CREATE TABLE Visitors (idVisitors nvarchar(36), name nvarchar(50))"));
-            Assert.Equal(0, dataLayer.InsertQuery("INSERT INTO Visitors VALUES ('1', 'Ana')"));
-            Assert.Equal("0", dataLayer.InsertQuery("INSERT INTO Visitors VALUES ('2', 'Rui')", "2"));
-            Assert.Equal(0, dataLayer.UpateQuery("UPDATE Visitors SET name = 'Ana Sofia' WHERE idVisitors = '1'"));
-            Assert.Equal(0, dataLayer.DeleteQuery("DELETE FROM Visitors WHERE idVisitors = '2'"));
-            DataTable table = dataLayer.SelectQuery("SELECT name FROM Visitors");
-            Assert.Single(table.Rows);
-            Assert.Equal("Ana Sofia", table.Rows[0][0]);
-
-            Assert.Equal((int)DataLayer.QueryResult.ERROR, dataLayer.InsertQuery("INSERT INTO Nowhere VALUES (1)"));
-            Assert.Null(dataLayer.SelectQuery("SELECT * FROM Nowhere"));
+            RunsSqlStatements(dataLayer, "0");
             File.Delete(file);
         }
 

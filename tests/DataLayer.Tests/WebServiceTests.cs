@@ -71,22 +71,7 @@ namespace DataLayer.Tests
         [Fact]
         public void RunsSqlThroughTheService()
         {
-            InOwnDomain(null, () =>
-            {
-                DataLayer dataLayer = ServiceDataLayer();
-                Assert.Equal(0, dataLayer.InsertQuery("CREATE TABLE Visitors (idVisitors nvarchar(36), name nvarchar(50))"));
-                Assert.Equal(0, dataLayer.InsertQuery("INSERT INTO Visitors VALUES ('1', 'Ana')"));
-                Assert.Equal("0", dataLayer.InsertQuery("INSERT INTO Visitors VALUES ('2', 'Rui')", "2"));
-                Assert.Equal(0, dataLayer.UpateQuery("UPDATE Visitors SET name = 'Ana Sofia' WHERE idVisitors = '1'"));
-                Assert.Equal(0, dataLayer.DeleteQuery("DELETE FROM Visitors WHERE idVisitors = '2'"));
-
-                DataTable table = dataLayer.SelectQuery("SELECT idVisitors, name FROM Visitors");
-                Assert.Single(table.Rows);
-                Assert.Equal("Ana Sofia", table.Rows[0]["name"]);
-
-                Assert.Equal((int)DataLayer.QueryResult.ERROR, dataLayer.InsertQuery("INSERT INTO Nowhere VALUES (1)"));
-                Assert.Null(dataLayer.SelectQuery("SELECT * FROM Nowhere"));
-            });
+            InOwnDomain(null, () => SqliteModeTests.RunsSqlStatements(ServiceDataLayer(), "0"));
         }
 
         [Fact]
