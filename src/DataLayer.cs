@@ -274,7 +274,8 @@ namespace DataLayer
 
             try
             {
-                InsertQuery(script);
+                if (InsertQuery(script) < 0)
+                    return (int)QueryResult.ERROR;
             }
             catch (Exception e)
             {
@@ -567,8 +568,10 @@ namespace DataLayer
                 return (int)QueryResult.ERROR;
             }
 
-            Bitmap bmp = Bytes2Bitmap(picture);
-            bmp.Save(strPath);
+            using (Bitmap bmp = Bytes2Bitmap(picture))
+            {
+                bmp.Save(strPath);
+            }
 
             return 0;
         }
