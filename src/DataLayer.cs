@@ -296,20 +296,20 @@ namespace DataLayer
 
                 AccessUtils.AccessUtils.Log.Debug("databaseExists: " + databaseExists);
 
-                string currentVerion = "-1";
+                string currentVersion = "-1";
                 if (ConfigurationManager.AppSettings["pathToExe"] != null && ConfigurationManager.AppSettings["pathToExe"].ToString() != "")
                 {
                     // Get Version On Another File;
                     FileVersionInfo myFileVersionInfo = FileVersionInfo.GetVersionInfo(ConfigurationManager.AppSettings["pathToExe"].ToString());
-                    currentVerion = myFileVersionInfo.ProductVersion;
+                    currentVersion = myFileVersionInfo.ProductVersion;
                 }
                 else
                 {
                     // Current File Version
-                    currentVerion = Assembly.GetEntryAssembly().GetName().Version.ToString();
+                    currentVersion = Assembly.GetEntryAssembly().GetName().Version.ToString();
                 }
 
-                AccessUtils.AccessUtils.Log.Debug("currentVerion: " + currentVerion);
+                AccessUtils.AccessUtils.Log.Debug("currentVersion: " + currentVersion);
 
                 if (databaseExists)
                 {
@@ -323,12 +323,12 @@ namespace DataLayer
                     {
                         needToUpdate = true; //if has update script!
                     }
-                    else if (currentVerion != "-1") //Cant pass version by constant, because show the product version!
+                    else if (currentVersion != "-1") //Cant pass version by constant, because show the product version!
                     {
 
                         try
                         {
-                            string[] versionNumber = currentVerion.Split('.');
+                            string[] versionNumber = currentVersion.Split('.');
                             long versionScript = int.Parse(versionNumber[0]) * 10000000 + int.Parse(versionNumber[1]) * 10000 + int.Parse(versionNumber[2]);
                             string[] databaseVersionNumber = databaseVersion.ToString().Split('.');
                             long versionDatabase = int.Parse(databaseVersionNumber[0]) * 10000000 + int.Parse(databaseVersionNumber[1]) * 10000 + int.Parse(databaseVersionNumber[2]);
@@ -354,7 +354,7 @@ namespace DataLayer
                         {
                             AccessUtils.AccessUtils.Log.Debug("success run update script");
 
-                            UpateQuery(string.Format("UPDATE DBVersion SET version = '{0}' ", currentVerion));
+                            UpateQuery(string.Format("UPDATE DBVersion SET version = '{0}' ", currentVersion));
                         }
                     }
                 }
@@ -375,7 +375,7 @@ namespace DataLayer
                                 if (RunScripts(2) >= 0)
                                 {
                                     AccessUtils.AccessUtils.Log.Debug("success insert country data");
-                                    UpateQuery(string.Format("UPDATE DBVersion SET version = '{0}' ", currentVerion));
+                                    UpateQuery(string.Format("UPDATE DBVersion SET version = '{0}' ", currentVersion));
                                 }
                             }
                         }
