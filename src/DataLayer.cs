@@ -76,8 +76,7 @@ namespace DataLayer
         }
         public static string DateTimeToStringDatePortuguese(DateTime time)
         {
-            string date = time.Date.ToString("dd-MM-yyyy");
-            return date;
+            return time.Date.ToString("dd-MM-yyyy");
         }
 
         public static bool ContainColumn(string columnName, DataTable table)
@@ -350,7 +349,7 @@ namespace DataLayer
                     {
                         AccessUtils.AccessUtils.Log.Debug("needToUpdate");
 
-                        if (RunScripts(3) == 0)
+                        if (RunScripts(3) == (int)QueryResult.SUCCESS)
                         {
                             AccessUtils.AccessUtils.Log.Debug("success run update script");
 
@@ -573,7 +572,7 @@ namespace DataLayer
                 bmp.Save(strPath);
             }
 
-            return 0;
+            return (int)QueryResult.SUCCESS;
         }
 
 
@@ -596,8 +595,8 @@ namespace DataLayer
                 using (SqlCommand command = new SqlCommand(insertSql))
                 {
                     command.Parameters.AddWithValue("@idVisitorsPictures", myId);
-                    command.Parameters.AddWithValue("@idVisitors", (object)idVisitors ?? string.Empty);
-                    command.Parameters.AddWithValue("@imageName", (object)filename ?? string.Empty);
+                    command.Parameters.AddWithValue("@idVisitors", idVisitors ?? string.Empty);
+                    command.Parameters.AddWithValue("@imageName", filename ?? string.Empty);
                     command.Parameters.Add(imageParameter);
                     ExecuteNonQuery(command);
                 }
@@ -632,11 +631,11 @@ namespace DataLayer
                 {
                     command.Parameters.AddWithValue("@idLprInfoReceived", myId);
                     command.Parameters.AddWithValue("@date", CommonDBMethods.DateTimeToString(DateTime.Now));
-                    command.Parameters.AddWithValue("@plate", (object)plate ?? string.Empty);
-                    command.Parameters.AddWithValue("@imageName", (object)filename ?? string.Empty);
+                    command.Parameters.AddWithValue("@plate", plate ?? string.Empty);
+                    command.Parameters.AddWithValue("@imageName", filename ?? string.Empty);
                     command.Parameters.Add(imageParameter);
-                    command.Parameters.AddWithValue("@idDevices", (object)idDevices ?? string.Empty);
-                    count = ExecuteNonQuery(command); ;
+                    command.Parameters.AddWithValue("@idDevices", idDevices ?? string.Empty);
+                    count = ExecuteNonQuery(command);
                 }
 
             }
@@ -746,7 +745,7 @@ namespace DataLayer
                 AccessUtils.AccessUtils.Log.Info(primaryKey);
                 AccessUtils.AccessUtils.Log.Error("Error executing insert query with primary key request : " + primaryKey, e);
 
-                return "-1";
+                return pkResult;
             }
         }
 
@@ -829,9 +828,8 @@ namespace DataLayer
         private Bitmap Bytes2Bitmap(byte[] bytes)
         {
             MemoryStream ms = new MemoryStream(bytes);
-            Bitmap img = new Bitmap(ms);
 
-            return img;
+            return new Bitmap(ms);
         }
 
         private byte[] Bitmap2Bytes(Bitmap bmp)
